@@ -96,7 +96,7 @@ public static class SemanticDiagnostics
         var declCounts = new Dictionary<string, int>();
         foreach (var sym in resolvedFile.Symbols)
         {
-            if (sym.Kind == SymbolKind.LocalVariable || sym.Kind == SymbolKind.Parameter)
+            if (sym.Kind == SymbolKind.Variable || sym.Kind == SymbolKind.Parameter)
                 declCounts[sym.Name] = declCounts.TryGetValue(sym.Name, out var c) ? c + 1 : 1;
         }
         var shadowedNames = new HashSet<string>();
@@ -111,7 +111,7 @@ public static class SemanticDiagnostics
         var unusedDiags = new List<Analysis.Diagnostic>();
         foreach (var sym in resolvedFile.Symbols)
         {
-            if (sym.Kind != SymbolKind.LocalVariable && sym.Kind != SymbolKind.Parameter) continue;
+            if (sym.Kind != SymbolKind.Variable && sym.Kind != SymbolKind.Parameter) continue;
             if (shadowedNames.Contains(sym.Name)) continue;
             if (!usedNames.Contains(sym.Name))
             {

@@ -1,5 +1,6 @@
 using System.Collections.Frozen;
 using BcplLsp.Parser;
+using Range = BcplLsp.Parser.Range;
 
 namespace BcplLsp.Analysis;
 

@@ -1,4 +1,5 @@
 using BcplLsp.Parser;
+using Range = BcplLsp.Parser.Range;
 
 namespace BcplLsp.Analysis;
 

@@ -13,4 +13,5 @@ public enum ReferenceContext
     FieldAccess,
     Argument,
     Other,
+    NamedExpression,
 }

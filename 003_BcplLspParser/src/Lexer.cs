@@ -176,7 +176,7 @@ public sealed class Lexer
         var column = _column;
         var offset = _pos;
         var quote = Advance(); // " or '
-        var type = quote == '"' ? TokenType.String : TokenType.Char;
+        var type = quote == '"' ? TokenType.String : TokenType.CharConst;
         var sb = new StringBuilder();
         sb.Append(quote);
 

@@ -23,7 +23,7 @@ public enum TokenType
     AndAssign, OrAssign, EqvAssign, NeqvAssign, Cond, Query, Seq,
     LParen, RParen, LBracket, RBracket,
     Comma, Semicolon, Colon, LBrace, RBrace, Hash,
-    Dot, Comment, Newline, Eof, Error
+    Dot, Comment, Newline, Eof, Error, Finish
 }
 
 /// <summary>

@@ -73,12 +73,12 @@ internal static class Conversion
     public static OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind ToLsp(this BcplLsp.Workspace.Features.CompletionItemKind kind) =>
         kind switch
         {
-            BcplLsp.Workspace.Features.CompletionItemKind.Method => OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind.Function,
-            BcplLsp.Workspace.Features.CompletionItemKind.Property => OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind.Variable,
-            BcplLsp.Workspace.Features.CompletionItemKind.Struct => OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind.Constant,
-            BcplLsp.Workspace.Features.CompletionItemKind.Manifest => OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind.Module,
+            BcplLsp.Workspace.Features.CompletionItemKind.Function => OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind.Function,
+            BcplLsp.Workspace.Features.CompletionItemKind.Variable => OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind.Variable,
+            BcplLsp.Workspace.Features.CompletionItemKind.Constant => OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind.Constant,
+            BcplLsp.Workspace.Features.CompletionItemKind.Module => OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind.Module,
             BcplLsp.Workspace.Features.CompletionItemKind.Keyword => OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind.Keyword,
-            BcplLsp.Workspace.Features.CompletionItemKind.File => OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind.Text,
+            BcplLsp.Workspace.Features.CompletionItemKind.Text => OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind.Text,
             _ => OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind.Text,
         };
 
@@ -99,7 +99,7 @@ internal static class Conversion
             DocumentSymbolKind.Function => OmniSharp.Extensions.LanguageServer.Protocol.Models.SymbolKind.Function,
             DocumentSymbolKind.Variable => OmniSharp.Extensions.LanguageServer.Protocol.Models.SymbolKind.Variable,
             DocumentSymbolKind.Constant => OmniSharp.Extensions.LanguageServer.Protocol.Models.SymbolKind.Constant,
-            DocumentSymbolKind.Struct   => OmniSharp.Extensions.LanguageServer.Protocol.Models.SymbolKind.Module,
+            DocumentSymbolKind.Module   => OmniSharp.Extensions.LanguageServer.Protocol.Models.SymbolKind.Module,
             _ => OmniSharp.Extensions.LanguageServer.Protocol.Models.SymbolKind.Variable,
         };
 

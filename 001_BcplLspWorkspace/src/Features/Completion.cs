@@ -48,11 +48,11 @@ public static class Completion
         new Dictionary<SymbolKind, CompletionItemKind>
         {
             [SymbolKind.Function] = CompletionItemKind.Function,
-            [SymbolKind.LocalVar] = CompletionItemKind.Variable,
-            [SymbolKind.ManifestConst] = CompletionItemKind.Constant,
-            [SymbolKind.GlobalEntry] = CompletionItemKind.Variable,
+            [SymbolKind.Variable] = CompletionItemKind.Variable,
+            [SymbolKind.Constant] = CompletionItemKind.Constant,
+            [SymbolKind.Global] = CompletionItemKind.Variable,
             [SymbolKind.Static] = CompletionItemKind.Variable,
-            [SymbolKind.Formal] = CompletionItemKind.Variable,
+            [SymbolKind.Parameter] = CompletionItemKind.Variable,
             [SymbolKind.Section] = CompletionItemKind.Module,
         }.ToFrozenDictionary();
 
@@ -62,8 +62,8 @@ public static class Completion
     /// </summary>
     public static readonly FrozenSet<SymbolKind> WorkspaceExportableKinds = new HashSet<SymbolKind>
     {
-        SymbolKind.GlobalEntry,
-        SymbolKind.ManifestConst,
+        SymbolKind.Global,
+        SymbolKind.Constant,
         SymbolKind.Function,
     }.ToFrozenSet();
 
@@ -130,7 +130,7 @@ public static class Completion
             // slot 150 gets ": 150".
             if (sym.Kind is SymbolKind.Function && sym.Params.Count > 0)
                 detail = "(" + string.Join(", ", sym.Params) + ")";
-            else if (sym.Kind is SymbolKind.GlobalEntry && sym.GlobalNumber.HasValue)
+            else if (sym.Kind is SymbolKind.Global && sym.GlobalNumber.HasValue)
                 detail = $": {sym.GlobalNumber}";
 
             var kind = SymbolKindToCompletion.GetValueOrDefault(sym.Kind, CompletionItemKind.Text);

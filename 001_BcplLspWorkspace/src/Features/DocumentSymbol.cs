@@ -19,11 +19,11 @@ public static class DocumentSymbols
         new Dictionary<SymbolKind, DocumentSymbolKind>
         {
             [SymbolKind.Function] = DocumentSymbolKind.Function,
-            [SymbolKind.LocalVar] = DocumentSymbolKind.Variable,
-            [SymbolKind.ManifestConst] = DocumentSymbolKind.Constant,
-            [SymbolKind.GlobalEntry] = DocumentSymbolKind.Variable,
+            [SymbolKind.Variable] = DocumentSymbolKind.Variable,
+            [SymbolKind.Constant] = DocumentSymbolKind.Constant,
+            [SymbolKind.Global] = DocumentSymbolKind.Variable,
             [SymbolKind.Static] = DocumentSymbolKind.Variable,
-            [SymbolKind.Formal] = DocumentSymbolKind.Variable,
+            [SymbolKind.Parameter] = DocumentSymbolKind.Variable,
             [SymbolKind.Section] = DocumentSymbolKind.Module,
         }.ToFrozenDictionary();
 
@@ -34,7 +34,7 @@ public static class DocumentSymbols
         {
             // Formal parameters are left out of the outline; they already appear in their
             // function's detail.
-            if (sym.Kind is SymbolKind.Formal)
+            if (sym.Kind is SymbolKind.Parameter)
                 continue;
 
             // A symbol with an empty name is skipped, since the outline has no label to show for
@@ -45,7 +45,7 @@ public static class DocumentSymbols
             var detail = "";
             if (sym.Kind is SymbolKind.Function && sym.Params.Count > 0)
                 detail = "(" + string.Join(", ", sym.Params) + ")";
-            else if (sym.Kind is SymbolKind.GlobalEntry && sym.GlobalNumber.HasValue)
+            else if (sym.Kind is SymbolKind.Global && sym.GlobalNumber.HasValue)
                 detail = $": {sym.GlobalNumber}";
 
             // Kinds missing from KindMap appear as variables instead of failing.

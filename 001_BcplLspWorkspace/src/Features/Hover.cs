@@ -44,7 +44,7 @@ public static class Hover
                 break;
             }
 
-            case SymbolKind.ManifestConst:
+            case SymbolKind.Constant:
                 if (sym.ValueText is not null)
                     lines.Add($"```bcpl\n{sym.Name} = {sym.ValueText}\n```");
                 else
@@ -52,7 +52,7 @@ public static class Hover
                 lines.Add("MANIFEST constant");
                 break;
 
-            case SymbolKind.GlobalEntry:
+            case SymbolKind.Global:
             {
                 // A global without a slot number is shown as "name : ?".
                 var numStr = sym.GlobalNumber.HasValue ? $"{sym.GlobalNumber.Value}" : "?";
@@ -68,12 +68,12 @@ public static class Hover
                 lines.Add("STATIC variable");
                 break;
 
-            case SymbolKind.Formal:
+            case SymbolKind.Parameter:
                 lines.Add($"```bcpl\n{sym.Name}\n```");
                 lines.Add("Parameter");
                 break;
 
-            case SymbolKind.LocalVar:
+            case SymbolKind.Variable:
                 lines.Add($"```bcpl\n{sym.Name}\n```");
                 lines.Add("Local variable");
                 break;

@@ -60,7 +60,7 @@ public static class Rename
 
         // Locals and parameters cannot be seen outside their own file, so only the current file is
         // scanned for them; every other kind scans all workspace files.
-        var filesToCheck = symbolKind is SymbolKind.Local or SymbolKind.Parameter
+        var filesToCheck = symbolKind is SymbolKind.Variable or SymbolKind.Parameter
             ? new List<string> { path }
             : workspaceIndex.Files();
 

@@ -37,12 +37,12 @@ public static class SemanticTokens
         TokenType.Static, TokenType.Be, TokenType.If, TokenType.Test,
         TokenType.Unless, TokenType.Then, TokenType.Else, TokenType.While,
         TokenType.Until, TokenType.Do, TokenType.For, TokenType.To,
-        TokenType.By, TokenType.Repeat, TokenType.Repeatwhile, TokenType.Repeatuntil,
+        TokenType.By, TokenType.Repeat, TokenType.RepeatWhile, TokenType.RepeatUntil,
         TokenType.Break, TokenType.Loop, TokenType.Endcase, TokenType.Return,
-        TokenType.Finish, TokenType.Valof, TokenType.Resultis, TokenType.Goto,
-        TokenType.Abs, TokenType.Eq, TokenType.Eqv, TokenType.Ne, TokenType.Ge,
-        TokenType.Gr, TokenType.Hash, TokenType.Le, TokenType.Ls, TokenType.Lv,
-        TokenType.Neqv, TokenType.Logand, TokenType.Logor, TokenType.Case,
+        TokenType.Finish, TokenType.Valof, TokenType.ResultIs, TokenType.Goto,
+        TokenType.Abs, TokenType.Eq, TokenType.Eqv, TokenType.Neq, TokenType.Ge,
+        TokenType.Gt, TokenType.Hash, TokenType.Le, TokenType.Lt, TokenType.At,
+        TokenType.Neqv, TokenType.LogAnd, TokenType.LogOr, TokenType.Case,
         TokenType.Default, TokenType.Rem, TokenType.Vec, TokenType.Mod,
     ];
 
@@ -90,7 +90,7 @@ public static class SemanticTokens
         {
             // Skip EOF, newlines, and any unlexable (None) tokens
             if (token.Type == TokenType.Eof || token.Type == TokenType.Newline ||
-                token.Type == TokenType.Nl || token.Type == TokenType.NotDefined)
+                token.Type == TokenType.Newline || token.Type == TokenType.Error)
                 continue;
 
             int tokenType = 0;
@@ -154,9 +154,8 @@ public static class SemanticTokens
         SymbolKind.Function  => 0, // function
         SymbolKind.Variable  => 1, // variable
         SymbolKind.Parameter => 2, // parameter
-        SymbolKind.Manifest  => 3, // namespace  (macro-like)
         SymbolKind.Constant  => 4, // enumMember (named constant)
-        SymbolKind.Glob      => 5, // property  (global table slot)
+        SymbolKind.Global    => 5, // property  (global table slot)
         SymbolKind.Label     => 1, // variable  (label)
         _                    => 1,
     };

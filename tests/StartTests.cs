@@ -1,0 +1,32 @@
+namespace BcplLsp.Tests;
+
+public class StartTests
+{
+    [Fact]
+    public void InitializeAnswersServerInfoAndCapabilitiesThenExitsCleanly()
+    {
+        var root = Directory.CreateTempSubdirectory("bcpl-start").FullName;
+        File.WriteAllText(Path.Combine(root, "a.b"), "LET start() BE writef(\"hi\")\n");
+        using var server = new LspClient("--stdio");
+
+        var result = server.Initialize(root);
+
+        Assert.Equal("bcpl-lsp", (string?)result["serverInfo"]!["name"]);
+        Assert.Equal("0.4.9", (string?)result["serverInfo"]!["version"]);
+        var caps = result["capabilities"]!;
+        Assert.NotNull(caps["hoverProvider"]);
+        Assert.NotNull(caps["semanticTokensProvider"]);
+        Assert.True((bool?)caps["renameProvider"]!["prepareProvider"]);
+        Assert.Equal(0, server.Shutdown());
+        Assert.Contains("Discovered 1 files", server.Stderr);
+    }
+
+    [Fact]
+    public void UnknownArgumentPrintsUsageAndExitsOne()
+    {
+        using var server = new LspClient("--bogus");
+
+        Assert.Equal(1, server.WaitForExit());
+        Assert.Contains("Usage: bcpl-lsp [--stdio] [--wait-for-debugger]", server.Stderr);
+    }
+}
