@@ -138,7 +138,7 @@ public static class SemanticDiagnostics
         foreach (var sym in allSymbols)
         {
             if (string.IsNullOrEmpty(sym.Uri)) continue;
-            if (sym.Uri == resolvedFile.Path) continue;
+            if (DocumentSniffer.ToFsPath(sym.Uri) == resolvedFile.Path) continue;
             symbolToOwningFile[sym.Name] = sym.Uri!;
         }
 

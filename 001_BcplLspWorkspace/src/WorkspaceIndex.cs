@@ -347,6 +347,7 @@ public sealed class WorkspaceIndex
         // turned into a URI, the raw path is used instead.
         var state = DocumentAnalyzer.AnalyzeDocument(FromFsPath(path), source);
         entry.State = state;
+        _allSymbolsCache = null;
         RegisterReverseDeps(path, state);
         return state;
     }

@@ -39,9 +39,16 @@ internal sealed class SemanticTokensHandler : SemanticTokensHandlerBase
         if (file is null) return Task.CompletedTask;
         var data = Features.SemanticTokens.ComputeSemanticTokens(doc.Tokens, _state.Scope, file, cancellationToken);
         // Data comes in groups of five numbers per token; the bound i + 4 < Count drops a trailing
-        // incomplete group, e.g. 12 values push two tokens and ignore the last two.
+        // incomplete group, e.g. 12 values push two tokens and ignore the last two. The groups are
+        // relative to the token before, and the builder takes absolute positions, so the deltas are
+        // added up here.
+        int line = 0, col = 0;
         for (int i = 0; i + 4 < data.Count; i += 5)
-            builder.Push(data[i], data[i + 1], data[i + 2], data[i + 3], data[i + 4]);
+        {
+            line += data[i];
+            col = data[i] == 0 ? col + data[i + 1] : data[i + 1];
+            builder.Push(line, col, data[i + 2], data[i + 3], data[i + 4]);
+        }
         return Task.CompletedTask;
     }
 

@@ -1,0 +1,68 @@
+using System.Text.Json.Nodes;
+
+namespace BcplLsp.Tests;
+
+public class DocumentSyncTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("bcpl-sync").FullName;
+    private readonly LspClient _server = new();
+
+    public DocumentSyncTests()
+    {
+        Directory.CreateDirectory(Path.Combine(_root, "g"));
+        File.WriteAllText(Path.Combine(_root, "g", "hdr.h"), "GLOBAL $( writef : 94; spare : 95 $)\n");
+        File.WriteAllText(Path.Combine(_root, "main.b"), "GET \"hdr\"\n\nLET main() BE\n$( writef(\"hi\")\n$)\n");
+        File.WriteAllText(Path.Combine(_root, "user.b"), "GET \"hdr\"\nLET use() BE spare()\n");
+        _server.Initialize(_root);
+    }
+
+    public void Dispose() => _server.Dispose();
+
+    private void Change(string path, string text) => _server.Notify("textDocument/didChange", new JsonObject
+    {
+        ["textDocument"] = new JsonObject { ["uri"] = LspClient.Uri(path), ["version"] = 2 },
+        ["contentChanges"] = new JsonArray(new JsonObject { ["text"] = text }),
+    });
+
+    [Fact]
+    public void UnsavedChangeIsAnalysedAndServedFromTheEditorsText()
+    {
+        var main = Path.Combine(_root, "main.b");
+        Assert.Empty(_server.Open(main));
+
+        Change(main, "GET \"hdr\"\n\nLET main() BE\n$( nothere()\n   writef(\"hi\")\n   )\n$)\n");
+        var diags = _server.Diagnostics(main);
+
+        var warning = Assert.Single(diags, d => (string?)d["message"] == "Unresolved symbol 'nothere'");
+        Assert.Equal(3, (int?)warning["range"]!["start"]!["line"]);
+        Assert.Equal(2, (int?)warning["severity"]);
+        Assert.Contains(diags, d => (int?)d["severity"] == 1 && (int?)d["range"]!["start"]!["line"] == 5);
+        var hover = _server.At("textDocument/hover", main, 4, 4);
+        Assert.Contains("writef : 94", (string?)hover!["contents"]!["value"]);
+    }
+
+    [Fact]
+    public void ChangingAHeaderRepublishesOpenFilesThatGetIt()
+    {
+        var user = Path.Combine(_root, "user.b");
+        var header = Path.Combine(_root, "g", "hdr.h");
+        Assert.Empty(_server.Open(user));
+        _server.Open(header);
+        Assert.Empty(_server.Diagnostics(user));
+
+        Change(header, "GLOBAL $( writef : 94 $)\n");
+
+        var diags = _server.Diagnostics(user);
+        Assert.Equal("Unresolved symbol 'spare'", (string?)Assert.Single(diags)["message"]);
+    }
+
+    [Fact]
+    public void ExtensionlessFileIsParsedOnlyWhenItLooksLikeBcpl()
+    {
+        var bcpl = Path.Combine(_root, "tool");
+        var prose = Path.Combine(_root, "notes");
+
+        Assert.NotEmpty(_server.Open(bcpl, "LET f() BE $( x := ) $)\n"));
+        Assert.Empty(_server.Open(prose, "Remember: fix ( this\n"));
+    }
+}

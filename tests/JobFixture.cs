@@ -1,0 +1,62 @@
+using System.Text.Json.Nodes;
+
+namespace BcplLsp.Tests;
+
+/// <summary>
+/// A workspace with a BCPL system (a g/ header folder holding a GLOBAL and a MANIFEST block) and
+/// two files that GET it, served by one server for the whole test class.
+/// </summary>
+public sealed class JobFixture : IDisposable
+{
+    public string Root { get; } = Directory.CreateTempSubdirectory("bcpl-jobs").FullName;
+    public string Header => Path.Combine(Root, "g", "libhdr.h");
+    public string A => Path.Combine(Root, "a.b");
+    public string B => Path.Combine(Root, "b.b");
+    public LspClient Server { get; }
+
+    public JobFixture()
+    {
+        Directory.CreateDirectory(Path.Combine(Root, "g"));
+        File.WriteAllText(Header, """
+            GLOBAL $(
+              start : 1
+              writef : 94
+              counter : 200
+            $)
+
+            MANIFEST $(
+              maxsize = 100
+            $)
+            """);
+        File.WriteAllText(A, """
+            GET "libhdr"
+
+            LET add(x, y) = x + y
+
+            LET start() BE
+            $( LET total = add(1, 2)
+               counter := total
+               writef("%n*n", total)
+               createco(worker, 100)
+            $)
+
+            AND worker(arg) BE
+            $( counter := counter + maxsize
+               add(arg, 3)
+            $)
+            """);
+        File.WriteAllText(B, """
+            GET "LIBHDR"
+
+            LET helper(n) = VALOF
+            $( LET k = n * maxsize
+               counter := counter + k
+            done: RESULTIS k
+            $)
+            """);
+        Server = new LspClient();
+        Server.Initialize(Root);
+    }
+
+    public void Dispose() => Server.Dispose();
+}
