@@ -33,10 +33,10 @@ public class DocumentSyncTests : IDisposable
         Change(main, "GET \"hdr\"\n\nLET main() BE\n$( nothere()\n   writef(\"hi\")\n   )\n$)\n");
         var diags = _server.Diagnostics(main);
 
-        var warning = Assert.Single(diags, d => (string?)d["message"] == "Unresolved symbol 'nothere'");
-        Assert.Equal(3, (int?)warning["range"]!["start"]!["line"]);
+        var warning = Assert.Single(diags, d => (string?)d!["message"] == "Unresolved symbol 'nothere'");
+        Assert.Equal(3, (int?)warning!["range"]!["start"]!["line"]);
         Assert.Equal(2, (int?)warning["severity"]);
-        Assert.Contains(diags, d => (int?)d["severity"] == 1 && (int?)d["range"]!["start"]!["line"] == 5);
+        Assert.Contains(diags, d => (int?)d!["severity"] == 1 && (int?)d["range"]!["start"]!["line"] == 5);
         var hover = _server.At("textDocument/hover", main, 4, 4);
         Assert.Contains("writef : 94", (string?)hover!["contents"]!["value"]);
     }
@@ -53,7 +53,7 @@ public class DocumentSyncTests : IDisposable
         Change(header, "GLOBAL $( writef : 94 $)\n");
 
         var diags = _server.Diagnostics(user);
-        Assert.Equal("Unresolved symbol 'spare'", (string?)Assert.Single(diags)["message"]);
+        Assert.Equal("Unresolved symbol 'spare'", (string?)Assert.Single(diags)!["message"]);
     }
 
     [Fact]
@@ -64,5 +64,18 @@ public class DocumentSyncTests : IDisposable
 
         Assert.NotEmpty(_server.Open(bcpl, "LET f() BE $( x := ) $)\n"));
         Assert.Empty(_server.Open(prose, "Remember: fix ( this\n"));
+    }
+
+    [Fact]
+    public void ClosingADocumentDropsItsState()
+    {
+        var main = Path.Combine(_root, "main.b");
+        _server.Open(main);
+        var doc = new JsonObject { ["textDocument"] = new JsonObject { ["uri"] = LspClient.Uri(main) } };
+        Assert.NotEmpty(_server.Request("textDocument/documentSymbol", doc.DeepClone())!.AsArray());
+
+        _server.Notify("textDocument/didClose", doc.DeepClone());
+
+        Assert.Empty(_server.Request("textDocument/documentSymbol", doc)!.AsArray());
     }
 }

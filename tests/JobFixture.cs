@@ -56,6 +56,12 @@ public sealed class JobFixture : IDisposable
             """);
         Server = new LspClient();
         Server.Initialize(Root);
+        // b.b is never opened: its symbols come from the background indexer, which is awaited here.
+        for (var tries = 0; Server.Request("workspace/symbol", new JsonObject { ["query"] = "helper" })!.AsArray().Count == 0; tries++)
+        {
+            if (tries == 100) throw new TimeoutException("b.b was never indexed");
+            Thread.Sleep(100);
+        }
     }
 
     public void Dispose() => Server.Dispose();

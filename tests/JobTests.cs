@@ -67,6 +67,7 @@ public class JobTests : IClassFixture<JobFixture>
         Assert.Equal(6, (int?)Item("total")["kind"]);
         Assert.Equal("(n)", (string?)Item("helper")["detail"]);
         Assert.Equal(3, (int?)Item("helper")["kind"]);
+        Assert.Equal("(n)", (string?)_server.Request("completionItem/resolve", Item("helper").DeepClone())!["detail"]);
     }
 
     [Fact]

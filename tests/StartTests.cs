@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+
 namespace BcplLsp.Tests;
 
 public class StartTests
@@ -28,5 +30,26 @@ public class StartTests
 
         Assert.Equal(1, server.WaitForExit());
         Assert.Contains("Usage: bcpl-lsp [--stdio] [--wait-for-debugger]", server.Stderr);
+    }
+
+    [Fact]
+    public void SearchPathsFromTheInitializationOptionsResolveGets()
+    {
+        var root = TempTree.Make(("app/main.b", "GET \"ext\"\nLET f() BE extfn()\n"), ("lib/ext.h", "GLOBAL $( extfn : 300 $)\n"));
+        using var server = new LspClient();
+        server.Initialize(Path.Combine(root, "app"), new JsonObject { ["searchPaths"] = new JsonArray(Path.Combine(root, "lib")) });
+
+        Assert.Empty(server.Open(Path.Combine(root, "app", "main.b")));
+    }
+
+    [Fact]
+    public void WaitForDebuggerPrintsThePidAndWaits()
+    {
+        using var server = new LspClient("--wait-for-debugger");
+
+        for (var tries = 0; !server.Stderr.Contains("waiting for debugger") && tries < 100; tries++) Thread.Sleep(100);
+
+        Assert.Matches(@"bcpl-lsp pid=\d+ — waiting for debugger", server.Stderr);
+        Assert.DoesNotContain("Ready", server.Stderr);
     }
 }
