@@ -16,7 +16,11 @@ public class DocumentSyncTests : IDisposable
         _server.Initialize(_root);
     }
 
-    public void Dispose() => _server.Dispose();
+    public void Dispose()
+    {
+        _server.Dispose();
+        Directory.Delete(_root, recursive: true);
+    }
 
     private void Change(string path, string text) => _server.Notify("textDocument/didChange", new JsonObject
     {
