@@ -135,10 +135,13 @@ public static class SemanticDiagnostics
         // Symbols from the file itself and symbols with no URI are left out. When several files
         // define a name, the last in allSymbols wins and only that one is suggested.
         var symbolToOwningFile = new Dictionary<string, string>();
+        // Symbols carry the URI the index mints from their file's path, so the file's own URI is
+        // minted the same way.
+        var fileUri = WorkspaceIndex.FromFsPath(resolvedFile.Path);
         foreach (var sym in allSymbols)
         {
             if (string.IsNullOrEmpty(sym.Uri)) continue;
-            if (DocumentSniffer.ToFsPath(sym.Uri) == resolvedFile.Path) continue;
+            if (sym.Uri == fileUri) continue;
             symbolToOwningFile[sym.Name] = sym.Uri!;
         }
 

@@ -399,7 +399,7 @@ public sealed class WorkspaceIndex
         Notify();
     }
 
-    private static string FromFsPath(string path)
+    internal static string FromFsPath(string path)
     {
         try { return new Uri(Path.GetFullPath(path)).AbsoluteUri; }
         catch (Exception) { return path; }
