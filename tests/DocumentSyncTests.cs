@@ -4,17 +4,13 @@ namespace BcplLsp.Tests;
 
 public class DocumentSyncTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("bcpl-sync").FullName;
+    private readonly string _root = TempTree.Make(
+        ("g/hdr.h", "GLOBAL $( writef : 94; spare : 95 $)\n"),
+        ("main.b", "GET \"hdr\"\n\nLET main() BE\n$( writef(\"hi\")\n$)\n"),
+        ("user.b", "GET \"hdr\"\nLET use() BE spare()\n"));
     private readonly LspClient _server = new();
 
-    public DocumentSyncTests()
-    {
-        Directory.CreateDirectory(Path.Combine(_root, "g"));
-        File.WriteAllText(Path.Combine(_root, "g", "hdr.h"), "GLOBAL $( writef : 94; spare : 95 $)\n");
-        File.WriteAllText(Path.Combine(_root, "main.b"), "GET \"hdr\"\n\nLET main() BE\n$( writef(\"hi\")\n$)\n");
-        File.WriteAllText(Path.Combine(_root, "user.b"), "GET \"hdr\"\nLET use() BE spare()\n");
-        _server.Initialize(_root);
-    }
+    public DocumentSyncTests() => _server.Initialize(_root);
 
     public void Dispose()
     {
@@ -75,7 +71,7 @@ public class DocumentSyncTests : IDisposable
     {
         var main = Path.Combine(_root, "main.b");
         _server.Open(main);
-        var doc = new JsonObject { ["textDocument"] = new JsonObject { ["uri"] = LspClient.Uri(main) } };
+        var doc = new JsonObject { ["textDocument"] = LspClient.Doc(main) };
         Assert.NotEmpty(_server.Request("textDocument/documentSymbol", doc.DeepClone())!.AsArray());
 
         _server.Notify("textDocument/didClose", doc.DeepClone());

@@ -8,7 +8,7 @@ namespace BcplLsp.Tests;
 /// </summary>
 public sealed class JobFixture : IDisposable
 {
-    public string Root { get; } = Directory.CreateTempSubdirectory("bcpl-jobs").FullName;
+    public string Root { get; }
     public string Header => Path.Combine(Root, "g", "libhdr.h");
     public string A => Path.Combine(Root, "a.b");
     public string B => Path.Combine(Root, "b.b");
@@ -16,8 +16,7 @@ public sealed class JobFixture : IDisposable
 
     public JobFixture()
     {
-        Directory.CreateDirectory(Path.Combine(Root, "g"));
-        File.WriteAllText(Header, """
+        Root = TempTree.Make(("g/libhdr.h", """
             GLOBAL $(
               start : 1
               writef : 94
@@ -27,8 +26,7 @@ public sealed class JobFixture : IDisposable
             MANIFEST $(
               maxsize = 100
             $)
-            """);
-        File.WriteAllText(A, """
+            """), ("a.b", """
             GET "libhdr"
 
             LET add(x, y) = x + y
@@ -44,8 +42,7 @@ public sealed class JobFixture : IDisposable
             $( counter := counter + maxsize
                add(arg, 3)
             $)
-            """);
-        File.WriteAllText(B, """
+            """), ("b.b", """
             GET "LIBHDR"
 
             LET helper(n) = VALOF
@@ -53,7 +50,7 @@ public sealed class JobFixture : IDisposable
                counter := counter + k
             done: RESULTIS k
             $)
-            """);
+            """));
         Server = new LspClient();
         Server.Initialize(Root);
         // b.b is never opened: its symbols come from the background indexer, which is awaited here.

@@ -15,7 +15,6 @@ public class JobTests : IClassFixture<JobFixture>
         _server.Open(ws.A);
     }
 
-    private static JsonObject Doc(string path) => new() { ["uri"] = LspClient.Uri(path) };
     private static int Line(JsonNode? range) => (int)range!["start"]!["line"]!;
 
     [Fact]
@@ -73,7 +72,7 @@ public class JobTests : IClassFixture<JobFixture>
     [Fact]
     public void OutlineListsTheFilesSymbolsWithKindsAndDetails()
     {
-        var symbols = _server.Request("textDocument/documentSymbol", new JsonObject { ["textDocument"] = Doc(_ws.A) })!.AsArray();
+        var symbols = _server.Request("textDocument/documentSymbol", new JsonObject { ["textDocument"] = LspClient.Doc(_ws.A) })!.AsArray();
 
         Assert.Equal(["add", "start", "total", "worker"], symbols.Select(s => (string)s!["name"]!));
         Assert.Equal([12, 12, 13, 12], symbols.Select(s => (int)s!["kind"]!));
@@ -98,7 +97,7 @@ public class JobTests : IClassFixture<JobFixture>
         File.WriteAllText(path, "GET \"libhdr\"\n\nLET start() BE\n$( LET x = 1\n$)\n");
         _server.Open(path);
 
-        var data = _server.Request("textDocument/semanticTokens/full", new JsonObject { ["textDocument"] = Doc(path) })!["data"]!
+        var data = _server.Request("textDocument/semanticTokens/full", new JsonObject { ["textDocument"] = LspClient.Doc(path) })!["data"]!
             .AsArray().Select(n => (int)n!).ToArray();
         var decoded = new List<(int Line, int Col, int Type)>();
         for (int i = 0, line = 0, col = 0; i < data.Length; i += 5)
@@ -132,7 +131,7 @@ public class JobTests : IClassFixture<JobFixture>
     [Fact]
     public void CodeLensResolvesToTheReferenceCount()
     {
-        var lenses = _server.Request("textDocument/codeLens", new JsonObject { ["textDocument"] = Doc(_ws.A) })!.AsArray();
+        var lenses = _server.Request("textDocument/codeLens", new JsonObject { ["textDocument"] = LspClient.Doc(_ws.A) })!.AsArray();
         var add = lenses.Single(l => (string?)l!["data"]!["name"] == "add")!;
 
         var resolved = _server.Request("codeLens/resolve", add.DeepClone())!;
@@ -171,7 +170,7 @@ public class JobTests : IClassFixture<JobFixture>
     {
         var hints = _server.Request("textDocument/inlayHint", new JsonObject
         {
-            ["textDocument"] = Doc(_ws.A),
+            ["textDocument"] = LspClient.Doc(_ws.A),
             ["range"] = JsonNode.Parse("""{"start": {"line": 5, "character": 0}, "end": {"line": 6, "character": 0}}"""),
         })!.AsArray();
 

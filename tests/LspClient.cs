@@ -36,6 +36,9 @@ public sealed class LspClient : IDisposable
 
     public static string Uri(string path) => new Uri(path).AbsoluteUri;
 
+    /// <summary>The textDocument identifier for a file.</summary>
+    public static JsonObject Doc(string path) => new() { ["uri"] = Uri(path) };
+
     /// <summary>Sends initialize with the capabilities an editor names, then initialized.</summary>
     public JsonNode Initialize(string root, JsonNode? options = null)
     {
@@ -79,7 +82,7 @@ public sealed class LspClient : IDisposable
     public JsonNode? At(string method, string path, int line, int character, JsonObject? extra = null)
     {
         var p = extra ?? new JsonObject();
-        p["textDocument"] = new JsonObject { ["uri"] = Uri(path) };
+        p["textDocument"] = Doc(path);
         p["position"] = new JsonObject { ["line"] = line, ["character"] = character };
         return Request(method, p);
     }
