@@ -7,7 +7,8 @@ public class DocumentSyncTests : IDisposable
     private readonly string _root = TempTree.Make(
         ("g/hdr.h", "GLOBAL $( writef : 94; spare : 95 $)\n"),
         ("main.b", "GET \"hdr\"\n\nLET main() BE\n$( writef(\"hi\")\n$)\n"),
-        ("user.b", "GET \"hdr\"\nLET use() BE spare()\n"));
+        ("user.b", "GET \"hdr\"\nLET use() BE\n$( spare()\n   foo(1, 2)\n$)\n"),
+        ("other.b", "GET \"hdr\"\nLET foo(p, q) BE writef(\"x\")\n"));
     private readonly LspClient _server = new();
 
     public DocumentSyncTests() => _server.Initialize(_root);
@@ -46,14 +47,17 @@ public class DocumentSyncTests : IDisposable
     {
         var user = Path.Combine(_root, "user.b");
         var header = Path.Combine(_root, "g", "hdr.h");
-        Assert.Empty(_server.Open(user));
+        _server.WaitForIndexed("foo");
+        string Suggestion(JsonArray diags) => (string)diags.Single(d => (int?)d!["severity"] == 3)!["message"]!;
+        Assert.EndsWith("/other.b' — consider adding a GET directive", Suggestion(_server.Open(user)));
         _server.Open(header);
-        Assert.Empty(_server.Diagnostics(user));
+        _server.Diagnostics(user); // opening the header republishes its open dependents
 
         Change(header, "GLOBAL $( writef : 94 $)\n");
 
         var diags = _server.Diagnostics(user);
-        Assert.Equal("Unresolved symbol 'spare'", (string?)Assert.Single(diags)!["message"]);
+        Assert.Contains(diags, d => (string?)d!["message"] == "Unresolved symbol 'spare'");
+        Assert.EndsWith("/other.b' — consider adding a GET directive", Suggestion(diags));
     }
 
     [Fact]

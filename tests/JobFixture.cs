@@ -1,5 +1,3 @@
-using System.Text.Json.Nodes;
-
 namespace BcplLsp.Tests;
 
 /// <summary>
@@ -54,11 +52,7 @@ public sealed class JobFixture : IDisposable
         Server = new LspClient();
         Server.Initialize(Root);
         // b.b is never opened: its symbols come from the background indexer, which is awaited here.
-        for (var tries = 0; Server.Request("workspace/symbol", new JsonObject { ["query"] = "helper" })!.AsArray().Count == 0; tries++)
-        {
-            if (tries == 100) throw new TimeoutException("b.b was never indexed");
-            Thread.Sleep(100);
-        }
+        Server.WaitForIndexed("helper");
     }
 
     public void Dispose()

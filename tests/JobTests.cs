@@ -62,7 +62,7 @@ public class JobTests : IClassFixture<JobFixture>
         JsonNode Item(string label) => items.Single(i => (string?)i!["label"] == label)!;
 
         Assert.Equal(2, (int?)Item("LET")["insertTextFormat"]);
-        Assert.StartsWith("LET ${1:name}", (string?)Item("LET")["insertText"]);
+        Assert.Equal("LET ${1:name}(${2:args}) BE\n$(\n  $0\n$)", (string?)Item("LET")["insertText"]);
         Assert.Equal(6, (int?)Item("total")["kind"]);
         Assert.Equal("(n)", (string?)Item("helper")["detail"]);
         Assert.Equal(3, (int?)Item("helper")["kind"]);

@@ -74,6 +74,16 @@ public sealed class LspClient : IDisposable
         return Diagnostics(path);
     }
 
+    /// <summary>Waits until the background indexer has read a file that defines the symbol.</summary>
+    public void WaitForIndexed(string symbol)
+    {
+        for (var tries = 0; Request("workspace/symbol", new JsonObject { ["query"] = symbol })!.AsArray().Count == 0; tries++)
+        {
+            if (tries == 100) throw new TimeoutException($"'{symbol}' was never indexed");
+            Thread.Sleep(100);
+        }
+    }
+
     public JsonArray Diagnostics(string path) =>
         WaitFor(m => (string?)m["method"] == "textDocument/publishDiagnostics"
                      && (string?)m["params"]!["uri"] == Uri(path))["params"]!["diagnostics"]!.AsArray();

@@ -71,6 +71,7 @@ public class ParserTests
             LET a, b = 1, 2
             LET f(x, y) = x + y
             AND g() BE RETURN
+            LET h() = 1
             """);
 
         Assert.Empty(errors);
@@ -86,6 +87,7 @@ public class ParserTests
         Assert.False(multi.IsFunction);
         Assert.Equal(["x", "y"], Assert.IsType<LetDecl>(d[5]).Params);
         Assert.True(Assert.IsType<AndDecl>(d[6]).IsFunction);
+        Assert.True(Assert.IsType<LetDecl>(d[7]).IsFunction);
     }
 
     [Fact]

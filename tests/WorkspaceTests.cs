@@ -111,10 +111,17 @@ public class SemanticDiagnosticsTests
     [Fact]
     public void UnusedLocalsAndParametersAreHintedUnlessTheNameIsDeclaredTwice()
     {
-        var hints = Diagnose("a.b", ("a.b", "LET f(p, q, w) BE\n$( LET u, v = 1, 2\n   g(p, v)\n$)\nLET h(w) BE RETURN"))
+        var hints = Diagnose("a.b", ("a.b", "LET f(p, q, w) BE\n$( LET u, v = 1, 2\n   g(p, v)\n$)\nLET h(w) BE RETURN\nLET start() = VALOF RESULTIS 0"))
             .Where(d => d.Severity == DiagnosticSeverity.Hint);
 
         Assert.Equal(["Unused local variable 'q'", "Unused local variable 'u'"], hints.Select(d => d.Message));
+    }
+
+    [Fact]
+    public void ConstantsOfAHeaderInTheGetChainResolve()
+    {
+        Assert.Empty(Diagnose("consts.b", ("g/libhdr.h", "MANIFEST $( bitsperword = 32 $)"),
+            ("consts.b", "GET \"libhdr\"\n\nLET size(n) = n * bitsperword")));
     }
 
     [Fact]

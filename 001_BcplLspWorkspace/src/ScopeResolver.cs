@@ -70,7 +70,7 @@ public sealed class ScopeResolver
 
     /// <summary>
     /// Builds the file's references and their resolutions: local scopes first, then the merged
-    /// Function and Global names from the whole GET chain.
+    /// Function, Global and Constant names from the whole GET chain.
     /// </summary>
     private ResolvedFile Compute(string path)
     {
@@ -84,7 +84,7 @@ public sealed class ScopeResolver
             parsed.Add(_index.EnsureParsed(f));
         }
 
-        // 3. Build merged symbol table: Function/Global only, later file wins
+        // 3. Build merged symbol table: Function/Global/Constant only, later file wins
         var mergedSymbols = new Dictionary<string, Symbol>();
         var globalSlots = new Dictionary<int, Symbol>();
         // Files are visited in chain order and later entries overwrite earlier ones, so with two
@@ -93,7 +93,7 @@ public sealed class ScopeResolver
         {
             foreach (var sym in ds.Symbols)
             {
-                if (sym.Kind != SymbolKind.Function && sym.Kind != SymbolKind.Global)
+                if (sym.Kind != SymbolKind.Function && sym.Kind != SymbolKind.Global && sym.Kind != SymbolKind.Constant)
                     continue;
                 mergedSymbols[sym.Name] = sym;
                 if (sym.Kind == SymbolKind.Global && sym.GlobalNumber is { } slot)

@@ -285,6 +285,7 @@ public sealed class Parser
         if (At(TokenType.LParen))
         {
             Advance(); // (
+            isFunction = true;
             while (!At(TokenType.RParen, TokenType.Eof))
             {
                 if (At(TokenType.Ident))
@@ -296,10 +297,6 @@ public sealed class Parser
             }
             Expect(TokenType.RParen);
         }
-
-        // A declaration is a function if it has parameters or uses BE. "LET f() = e" has zero
-        // params and is recorded as not a function.
-        isFunction = parms.Count > 0;
 
         // = or BE
         AstNode? body = null;

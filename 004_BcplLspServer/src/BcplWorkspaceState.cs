@@ -157,9 +157,8 @@ internal sealed class BcplWorkspaceState : IDisposable
             return;
         }
 
-        // The chain is invalidated before Update stores the editor's text, since invalidating after
-        // it would drop that text and the resolve below would read the file from disk.
-        ws.Index.InvalidateChain(fsPath);
+        // Update must come before the scope and graph invalidations, or the resolve below would
+        // still see the old text.
         ws.Index.Update(fsPath, source);
         ws.Scope.Invalidate(fsPath);
         ws.Graph.Invalidate();
@@ -185,8 +184,6 @@ internal sealed class BcplWorkspaceState : IDisposable
             // not touched here.
             if (_docStates.TryGetValue(depUri, out DocumentState? depState))
             {
-                // The chain invalidation above dropped its parse; it is restored from the editor's text.
-                ws.Index.Update(depPath, depState.Source);
                 ws.Scope.Invalidate(depPath);
                 ResolvedFile depResolved = ws.Scope.Resolve(depPath);
                 var depDiags = new List<BcplDiag>(depState.Diagnostics);

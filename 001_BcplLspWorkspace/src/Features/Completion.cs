@@ -30,7 +30,7 @@ public static class Completion
             // Snippet syntax: ${n:text} is a tab stop with placeholder text and $0 is the final
             // cursor position, so a literal "$(" or "$)" needs no escaping because it is not
             // followed by a digit or brace.
-            ["LET"] = ("LET ${1:name}(${2:args}) BE\n${\n  $0\n$}", "Define a function"),
+            ["LET"] = ("LET ${1:name}(${2:args}) BE\n$(\n  $0\n$)", "Define a function"),
             ["IF"] = ("IF ${1:condition} THEN\n  $0", "If-then statement"),
             ["TEST"] = ("TEST ${1:condition}\nTHEN $2\nELSE $0", "Test-then-else statement"),
             ["FOR"] = ("FOR ${1:i} = ${2:start} TO ${3:end} DO\n  $0", "For loop"),

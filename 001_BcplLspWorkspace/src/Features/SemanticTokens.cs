@@ -90,7 +90,7 @@ public static class SemanticTokens
         {
             // Skip EOF, newlines, and any unlexable (None) tokens
             if (token.Type == TokenType.Eof || token.Type == TokenType.Newline ||
-                token.Type == TokenType.Newline || token.Type == TokenType.Error)
+                token.Type == TokenType.Error)
                 continue;
 
             int tokenType = 0;
