@@ -295,14 +295,6 @@ public sealed class WorkspaceIndex
         return result;
     }
 
-    public void InvalidateChain(string path)
-    {
-        Invalidate(path);
-        foreach (var dep in Dependents(path))
-            Invalidate(dep);
-        _allSymbolsCache = null;
-    }
-
     public List<string> Files() => _files.Keys.ToList();
 
     public List<string> ParsedFiles()
