@@ -7,8 +7,7 @@ public class StartTests
     [Fact]
     public void InitializeAnswersServerInfoAndCapabilitiesThenExitsCleanly()
     {
-        var root = Directory.CreateTempSubdirectory("bcpl-start").FullName;
-        File.WriteAllText(Path.Combine(root, "a.b"), "LET start() BE writef(\"hi\")\n");
+        var root = TempTree.Make(("a.b", "LET start() BE writef(\"hi\")\n"));
         using var server = new LspClient("--stdio");
 
         var result = server.Initialize(root);
