@@ -34,6 +34,9 @@ public sealed class LspClient : IDisposable
 
     public string Stderr { get { lock (_stderr) return _stderr.ToString(); } }
 
+    /// <summary>The processor time the server has used so far.</summary>
+    public TimeSpan ProcessorTime { get { _process.Refresh(); return _process.TotalProcessorTime; } }
+
     public static string Uri(string path) => new Uri(path).AbsoluteUri;
 
     /// <summary>The textDocument identifier for a file.</summary>

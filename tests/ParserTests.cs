@@ -72,6 +72,7 @@ public class ParserTests
             LET f(x, y) = x + y
             AND g() BE RETURN
             LET h() = 1
+            .
             """);
 
         Assert.Empty(errors);

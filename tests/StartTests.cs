@@ -23,6 +23,21 @@ public class StartTests
     }
 
     [Fact]
+    public void AFileThatCannotBeReadIsNotReadAgainAndAgain()
+    {
+        var root = TempTree.Make(("a.b", "LET start() BE RETURN\n"));
+        File.CreateSymbolicLink(Path.Combine(root, "gone.b"), Path.Combine(root, "missing.b"));
+        using var server = new LspClient();
+        server.Initialize(root);
+        server.WaitForIndexed("start");
+
+        var before = server.ProcessorTime;
+        Thread.Sleep(1000);
+
+        Assert.InRange(server.ProcessorTime - before, TimeSpan.Zero, TimeSpan.FromMilliseconds(300));
+    }
+
+    [Fact]
     public void UnknownArgumentPrintsUsageAndExitsOne()
     {
         using var server = new LspClient("--bogus");

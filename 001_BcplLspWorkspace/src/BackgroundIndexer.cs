@@ -14,6 +14,7 @@ public sealed class BackgroundIndexer : IDisposable
     private Task? _runTask;
     private readonly object _lock = new();
     private readonly List<string> _priority = new();
+    private readonly HashSet<string> _unreadable = new();
     private readonly SemaphoreSlim _wake = new(0, 1);
 
     public BackgroundIndexer(WorkspaceIndex index, int workers = 2)
@@ -33,6 +34,7 @@ public sealed class BackgroundIndexer : IDisposable
 
     public void Stop()
     {
+        _index.RemoveListener(SignalWake);
         _cts?.Cancel();
         SignalWake();
         if (_runTask is not null)
@@ -111,9 +113,10 @@ public sealed class BackgroundIndexer : IDisposable
                 _priority.RemoveAt(0);
                 return p;
             }
+            // A file that could not be read is not picked again, or the loop would read it forever.
+            foreach (var p in _index.Files())
+                if (_index.GetState(p) is null && !_unreadable.Contains(p)) return p;
         }
-        foreach (var p in _index.Files())
-            if (_index.GetState(p) is null) return p;
         return null;
     }
 
@@ -122,7 +125,12 @@ public sealed class BackgroundIndexer : IDisposable
         if (_index.GetState(path) is not null) return;
         string source;
         try { source = System.IO.File.ReadAllText(path); }
-        catch (System.IO.IOException) { Log($"Cannot read {path}"); return; }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        {
+            Log($"Cannot read {path}");
+            lock (_lock) _unreadable.Add(path);
+            return;
+        }
         _index.EnsureParsed(path, source);
         Log($"Background indexed {path}");
     }

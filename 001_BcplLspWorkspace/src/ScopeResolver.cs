@@ -15,6 +15,8 @@ public sealed class ScopeResolver
     private readonly Dictionary<string, ResolvedFile> _cache = new();
     private readonly Dictionary<string, System.Threading.ManualResetEventSlim> _inflight = new();
     private readonly object _lock = new();
+    /// <summary>Counts invalidations, so a result computed from a parse that changed meanwhile is not cached.</summary>
+    private long _generation;
 
     public ScopeResolver(WorkspaceIndex index, GetResolver resolver)
     {
@@ -25,6 +27,7 @@ public sealed class ScopeResolver
     public ResolvedFile Resolve(string path)
     {
         System.Threading.ManualResetEventSlim mre;
+        long generation;
         while (true)
         {
             System.Threading.ManualResetEventSlim? existing;
@@ -41,6 +44,7 @@ public sealed class ScopeResolver
                 {
                     mre = new System.Threading.ManualResetEventSlim(false);
                     _inflight[path] = mre;
+                    generation = _generation;
                     break;
                 }
             }
@@ -54,7 +58,7 @@ public sealed class ScopeResolver
         try
         {
             var result = Compute(path);
-            lock (_lock) { _cache[path] = result; }
+            lock (_lock) { if (generation == _generation) _cache[path] = result; }
             return result;
         }
         finally
@@ -149,6 +153,7 @@ public sealed class ScopeResolver
     {
         lock (_lock)
         {
+            _generation++;
             _cache.Remove(path);
             foreach (var dep in _index.Dependents(path))
                 _cache.Remove(dep);
@@ -160,7 +165,7 @@ public sealed class ScopeResolver
     /// </summary>
     public void InvalidateAll()
     {
-        lock (_lock) { _cache.Clear(); }
+        lock (_lock) { _generation++; _cache.Clear(); }
     }
 
     /// <summary>

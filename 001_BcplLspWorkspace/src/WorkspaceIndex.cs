@@ -37,9 +37,12 @@ public sealed class WorkspaceIndex
     }.ToFrozenSet(StringComparer.Ordinal);
     /// <summary>
     /// Null means stale; each writer that changes parsed state resets it, and AllSymbols rebuilds
-    /// it on the next request.
+    /// it on the next request. Resets also count up _symbolsGeneration, so a rebuild that read the
+    /// states before a reset does not store its list after it.
     /// </summary>
     private volatile List<Analysis.Symbol>? _allSymbolsCache;
+    private long _symbolsGeneration;
+    private readonly object _symbolsLock = new();
     private GetResolver? _getResolver;
     private readonly List<Action> _listeners = new();
     private readonly object _listenersLock = new();
@@ -56,6 +59,11 @@ public sealed class WorkspaceIndex
     public void AddListener(Action callback)
     {
         lock (_listenersLock) { _listeners.Add(callback); }
+    }
+
+    public void RemoveListener(Action callback)
+    {
+        lock (_listenersLock) { _listeners.Remove(callback); }
     }
 
     private void Notify()
@@ -311,13 +319,14 @@ public sealed class WorkspaceIndex
         // Callers get a copy each time, so altering the returned list never touches the cache.
         if (cached is not null) return cached.ToList();
 
+        var generation = Interlocked.Read(ref _symbolsGeneration);
         var result = new List<Symbol>();
         foreach (var fe in _files.Values)
         {
             var state = fe.State;
             if (state is not null) result.AddRange(state.Symbols);
         }
-        _allSymbolsCache = result;
+        lock (_symbolsLock) { if (generation == _symbolsGeneration) _allSymbolsCache = result; }
         return result.ToList();
     }
 
@@ -339,7 +348,7 @@ public sealed class WorkspaceIndex
         // turned into a URI, the raw path is used instead.
         var state = DocumentAnalyzer.AnalyzeDocument(FromFsPath(path), source);
         entry.State = state;
-        _allSymbolsCache = null;
+        lock (_symbolsLock) { _symbolsGeneration++; _allSymbolsCache = null; }
         RegisterReverseDeps(path, state);
         return state;
     }
@@ -363,7 +372,7 @@ public sealed class WorkspaceIndex
         _files.GetOrAdd(path, p => new FileEntry(p)).State = state;
         // Clear ALL stale reverse-dep refs — the old AST may have had GET
         // directives that no longer exist in the new parse.
-        _allSymbolsCache = null;
+        lock (_symbolsLock) { _symbolsGeneration++; _allSymbolsCache = null; }
 
         // Removing the path from every target, rather than only its old targets, drops edges for
         // GET directives no longer present in the new source.
@@ -387,7 +396,7 @@ public sealed class WorkspaceIndex
         // Only the file entry goes; reverse-dependency edges that mention the path are left in
         // place.
         _files.TryRemove(path, out _);
-        _allSymbolsCache = null;
+        lock (_symbolsLock) { _symbolsGeneration++; _allSymbolsCache = null; }
         Notify();
     }
 

@@ -173,11 +173,11 @@ public sealed class Parser
         var type = PeekType();
 
         // After a Dot, this recurses so that a run of dots is skipped. A trailing Dot before Eof
-        // reaches the error branch at Eof; Sync then stops immediately and returns null.
+        // ends the file quietly with null.
         if (type == TokenType.Dot) // skip Algol DOT marker
         {
             Advance();
-            return ParseTopLevel();
+            return At(TokenType.Eof) ? null : ParseTopLevel();
         }
         if (type == TokenType.Section) return ParseSection();
         if (type == TokenType.Get) return ParseGet();
@@ -536,22 +536,24 @@ public sealed class Parser
         if (At(TokenType.Repeat))
         {
             var tok = Advance();
-            // The range starts at the REPEAT keyword, so it does not cover the body that precedes
-            // it.
-            return new RepeatStmt { Range = RangeFrom(tok), Body = cmd };
+            // The range starts at the body, so it covers the command that REPEAT follows.
+            var range = RangeFrom(tok) with { StartLine = cmd.Range.StartLine, StartCol = cmd.Range.StartCol };
+            return new RepeatStmt { Range = range, Body = cmd };
         }
         // REPEAT WHILE / REPEAT UNTIL at command level
         if (At(TokenType.RepeatWhile))
         {
             var tok = Advance();
             var cond = ParseExpression();
-            return new RepeatWhileStmt { Range = RangeFrom(tok), Body = cmd, Condition = cond };
+            var range = RangeFrom(tok) with { StartLine = cmd.Range.StartLine, StartCol = cmd.Range.StartCol };
+            return new RepeatWhileStmt { Range = range, Body = cmd, Condition = cond };
         }
         if (At(TokenType.RepeatUntil))
         {
             var tok = Advance();
             var cond = ParseExpression();
-            return new RepeatUntilStmt { Range = RangeFrom(tok), Body = cmd, Condition = cond };
+            var range = RangeFrom(tok) with { StartLine = cmd.Range.StartLine, StartCol = cmd.Range.StartCol };
+            return new RepeatUntilStmt { Range = range, Body = cmd, Condition = cond };
         }
         return cmd;
     }

@@ -143,8 +143,7 @@ public static class SignatureHelp
 
     private static IEnumerable<AstNode> Children(AstNode node)
     {
-        // Only these node kinds are descended into; a call inside any other node, such as a for
-        // loop's bounds, is never found.
+        // Only these node kinds are descended into; a call inside any other node is never found.
         switch (node)
         {
             case Program p:
@@ -192,10 +191,19 @@ public static class SignatureHelp
                 if (ru.Condition is not null) yield return ru.Condition;
                 break;
             case ForStmt f:
+                if (f.Start is not null) yield return f.Start;
+                if (f.End   is not null) yield return f.End;
+                if (f.Step  is not null) yield return f.Step;
                 if (f.Body is not null) yield return f.Body;
                 break;
             case SwitchStmt sw:
                 if (sw.Body is not null) yield return sw.Body;
+                break;
+            case Assignment asg:
+                if (asg.Value is not null) yield return asg.Value;
+                break;
+            case ResultIsStmt res:
+                if (res.Value is not null) yield return res.Value;
                 break;
             case ValofExpr vl:
                 if (vl.Body is not null) yield return vl.Body;
