@@ -330,6 +330,11 @@ public sealed class WorkspaceIndex
         return result.ToList();
     }
 
+    private void ResetSymbols()
+    {
+        lock (_symbolsLock) { _symbolsGeneration++; _allSymbolsCache = null; }
+    }
+
     /// <summary>
     /// Parses from disk unless source is given; a file read failure propagates to the caller. Two
     /// threads racing here may each parse, and the last store wins.
@@ -348,7 +353,7 @@ public sealed class WorkspaceIndex
         // turned into a URI, the raw path is used instead.
         var state = DocumentAnalyzer.AnalyzeDocument(FromFsPath(path), source);
         entry.State = state;
-        lock (_symbolsLock) { _symbolsGeneration++; _allSymbolsCache = null; }
+        ResetSymbols();
         RegisterReverseDeps(path, state);
         return state;
     }
@@ -372,7 +377,7 @@ public sealed class WorkspaceIndex
         _files.GetOrAdd(path, p => new FileEntry(p)).State = state;
         // Clear ALL stale reverse-dep refs — the old AST may have had GET
         // directives that no longer exist in the new parse.
-        lock (_symbolsLock) { _symbolsGeneration++; _allSymbolsCache = null; }
+        ResetSymbols();
 
         // Removing the path from every target, rather than only its old targets, drops edges for
         // GET directives no longer present in the new source.
@@ -396,7 +401,7 @@ public sealed class WorkspaceIndex
         // Only the file entry goes; reverse-dependency edges that mention the path are left in
         // place.
         _files.TryRemove(path, out _);
-        lock (_symbolsLock) { _symbolsGeneration++; _allSymbolsCache = null; }
+        ResetSymbols();
         Notify();
     }
 

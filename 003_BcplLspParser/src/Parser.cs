@@ -115,6 +115,13 @@ public sealed class Parser
         return new Range(start.Line, start.Column, end.Line, end.Column + end.Text.Length);
     }
 
+    /// <summary>Like RangeFrom(Token), but starting where an already parsed node starts.</summary>
+    private Range RangeFrom(AstNode start)
+    {
+        var end = _tokens[Math.Max(0, _pos - 1)];
+        return new Range(start.Range.StartLine, start.Range.StartCol, end.Line, end.Column + end.Text.Length);
+    }
+
     private static Range RangeOf(Token tok) =>
         new(tok.Line, tok.Column, tok.Line, tok.Column + tok.Text.Length);
 
@@ -535,25 +542,22 @@ public sealed class Parser
         // REPEAT at command level: cmd REPEAT (no expr)
         if (At(TokenType.Repeat))
         {
-            var tok = Advance();
+            Advance();
             // The range starts at the body, so it covers the command that REPEAT follows.
-            var range = RangeFrom(tok) with { StartLine = cmd.Range.StartLine, StartCol = cmd.Range.StartCol };
-            return new RepeatStmt { Range = range, Body = cmd };
+            return new RepeatStmt { Range = RangeFrom(cmd), Body = cmd };
         }
         // REPEAT WHILE / REPEAT UNTIL at command level
         if (At(TokenType.RepeatWhile))
         {
-            var tok = Advance();
+            Advance();
             var cond = ParseExpression();
-            var range = RangeFrom(tok) with { StartLine = cmd.Range.StartLine, StartCol = cmd.Range.StartCol };
-            return new RepeatWhileStmt { Range = range, Body = cmd, Condition = cond };
+            return new RepeatWhileStmt { Range = RangeFrom(cmd), Body = cmd, Condition = cond };
         }
         if (At(TokenType.RepeatUntil))
         {
-            var tok = Advance();
+            Advance();
             var cond = ParseExpression();
-            var range = RangeFrom(tok) with { StartLine = cmd.Range.StartLine, StartCol = cmd.Range.StartCol };
-            return new RepeatUntilStmt { Range = range, Body = cmd, Condition = cond };
+            return new RepeatUntilStmt { Range = RangeFrom(cmd), Body = cmd, Condition = cond };
         }
         return cmd;
     }
