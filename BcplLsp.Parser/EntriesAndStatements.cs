@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 namespace BcplLsp.Parser
 {
-    // ─── Program ────────────────────────────────────────────────────────
-
     public sealed record ManifestEntry : AstNode
     {
         /// <summary>
