@@ -24,7 +24,6 @@ using OmniSharpDiagnostic = OmniSharp.Extensions.LanguageServer.Protocol.Models.
 using OmniSharpDiagnosticSeverity = OmniSharp.Extensions.LanguageServer.Protocol.Models.DiagnosticSeverity;
 
 namespace BcplLsp.Server;
-// ....................................................................WorkspaceServices.........
 // Immutable snapshot of workspace services
 internal sealed record WorkspaceServices(
     WorkspaceIndex Index,
@@ -43,7 +42,6 @@ internal sealed record WorkspaceServices(
     }
 }
 
-// ....................................................................BcplWorkspaceState..........
 // Manages workspace index, background indexer, and resolver lifecycle.
 // Workspace services snapshot is replaced atomically to avoid race conditions
 // when the indexer reinitializes.
@@ -61,23 +59,18 @@ internal sealed class BcplWorkspaceState : IDisposable
     private WorkspaceServices? _services;
     private ILogger? _logger;
 
-    // ................................................................Services........
     // Current workspace services; null if not initialized
     public WorkspaceServices? Services => Volatile.Read(ref _services);
 
-    // ................................................................Index........
     // Get the workspace index if initialized
     public WorkspaceIndex? Index => Services?.Index;
 
-    // ................................................................Resolver........
     // Get the resolver if initialized
     public GetResolver? Resolver => Services?.Resolver;
 
-    // ................................................................Scope........
     // Get the scope resolver if initialized
     public ScopeResolver? Scope => Services?.Scope;
 
-    // ................................................................Graph........
     // Get the call graph if initialized
     public CallGraph? Graph => Services?.Graph;
 
@@ -86,7 +79,6 @@ internal sealed class BcplWorkspaceState : IDisposable
     /// </summary>
     public void SetLogger(ILogger logger) => _logger = logger;
 
-    // ................................................................Initialize........
     // Initialize the workspace index and start background indexing.
     // Builds a new WorkspaceServices snapshot and atomically swaps it in.
     public void Initialize(string rootPath, IReadOnlyList<string> explicitSearchPaths)
@@ -120,21 +112,18 @@ internal sealed class BcplWorkspaceState : IDisposable
         indexer.Start();
     }
 
-    // ................................................................GetDocumentState........
     // Get document state for a URI
     public DocumentState? GetDocumentState(DocumentUri uri)
     {
         return _docStates.TryGetValue(uri, out DocumentState? state) ? state : null;
     }
 
-    // ................................................................RemoveDocument........
     // Remove a document from the workspace
     public void RemoveDocument(DocumentUri uri)
     {
         _docStates.TryRemove(uri, out _);
     }
 
-    // ................................................................AnalyzeAndPublish........
     // Analyze a document and publish diagnostics asynchronously
     public void AnalyzeAndPublish(ILanguageServerFacade server, DocumentUri uri, string source)
     {
@@ -193,7 +182,6 @@ internal sealed class BcplWorkspaceState : IDisposable
         }
     }
 
-    // ................................................................Dispose........
     public void Dispose()
     {
         // Setting the field to null makes later Services reads return null, so AnalyzeAndPublish
@@ -202,7 +190,6 @@ internal sealed class BcplWorkspaceState : IDisposable
         old?.Dispose();
     }
 
-    // ................................................................PublishDocDiagnostics........
     private void PublishDocDiagnostics(
         ILanguageServerFacade server,
         DocumentUri uri,

@@ -21,20 +21,15 @@ using LspCallHierarchyIncomingCall = OmniSharp.Extensions.LanguageServer.Protoco
 using LspCallHierarchyOutgoingCall = OmniSharp.Extensions.LanguageServer.Protocol.Models.CallHierarchyOutgoingCall;
 
 namespace BcplLsp.Server;
-// ....................................................................Conversion...................
 // Conversion extensions between domain types and OmniSharp LSP types.
 
 internal static class Conversion
 {
-    // ===========================================================ToLsp(Range)===============================================================
-
     // Convert BCPL Range to OmniSharp Range (both 0-based).
     public static LspRange ToLsp(this BcplLsp.Parser.Range range) =>
         new(
             new OmniSharp.Extensions.LanguageServer.Protocol.Models.Position(range.StartLine, range.StartCol),
             new OmniSharp.Extensions.LanguageServer.Protocol.Models.Position(range.EndLine,   range.EndCol));
-
-    // ===========================================================ToLsp(DiagnosticSeverity)===
 
     public static OmniSharpDiagnosticSeverity ToLsp(this BcplDiagnosticSeverity severity) =>
         severity switch
@@ -46,8 +41,6 @@ internal static class Conversion
             _ => OmniSharpDiagnosticSeverity.Error,
         };
 
-    // ===========================================================ToLsp(Diagnostic)==========
-
     public static OmniSharpDiagnostic ToLsp(this BcplLsp.Analysis.Diagnostic diag)  =>
         new()
         {
@@ -57,7 +50,6 @@ internal static class Conversion
             Source   = diag.Source,
         };
 
-    // ===========================================================ToLsp(Location)============
     // Both types are 0-based. No coordinate conversion needed.
 
     public static OmniSharp.Extensions.LanguageServer.Protocol.Models.Location ToLsp(this Workspace.Location location) =>
@@ -66,8 +58,6 @@ internal static class Conversion
             Uri   = DocumentUri.From(location.Uri),
             Range = location.Range.ToLsp(),
         };
-
-    // ===========================================================ToLsp(CompletionItemKind)==
 
     // Map CompletionItemKind to the LSP CompletionItemKind.
     public static OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind ToLsp(this BcplLsp.Workspace.Features.CompletionItemKind kind) =>
@@ -82,16 +72,12 @@ internal static class Conversion
             _ => OmniSharp.Extensions.LanguageServer.Protocol.Models.CompletionItemKind.Text,
         };
 
-    // ===========================================================ToLsp(InsertTextFormat)========================================
-
     public static OmniSharp.Extensions.LanguageServer.Protocol.Models.InsertTextFormat ToLsp(this BcplLsp.Workspace.Features.InsertTextFormat fmt) =>
         fmt switch
         {
             BcplLsp.Workspace.Features.InsertTextFormat.Snippet => OmniSharp.Extensions.LanguageServer.Protocol.Models.InsertTextFormat.Snippet,
             _ => OmniSharp.Extensions.LanguageServer.Protocol.Models.InsertTextFormat.PlainText,
         };
-
-    // ===========================================================ToLsp(DocumentSymbolKind)============================================
 
     public static OmniSharp.Extensions.LanguageServer.Protocol.Models.SymbolKind ToLsp(this DocumentSymbolKind kind) =>
         kind switch
@@ -103,8 +89,6 @@ internal static class Conversion
             _ => OmniSharp.Extensions.LanguageServer.Protocol.Models.SymbolKind.Variable,
         };
 
-    // ===========================================================ToLsp(DocumentSymbol)==========
-
     public static OmniSharp.Extensions.LanguageServer.Protocol.Models.DocumentSymbol ToLsp(this BcplLsp.Workspace.Features.DocumentSymbol sym) =>
         new()
         {
@@ -115,8 +99,6 @@ internal static class Conversion
             SelectionRange = sym.SelectionRange.ToLsp(),
         };
 
-    // ===========================================================ToLsp(CallHierarchyItem)==========================================
-
     public static LspCallHierarchyItem ToLsp(this BcplLsp.Workspace.Features.CallHierarchyItem item) =>
         new()
         {
@@ -126,8 +108,6 @@ internal static class Conversion
             Range          = item.Range.ToLsp(),
             SelectionRange = item.SelectionRange.ToLsp(),
         };
-
-    // ===========================================================ToLsp(IncomingCall)========
 
     public static LspCallHierarchyIncomingCall ToLsp(this IncomingCall call)
     {
@@ -143,8 +123,6 @@ internal static class Conversion
         };
     }
 
-    // ===========================================================ToLsp(OutgoingCall)=========
-
     public static LspCallHierarchyOutgoingCall ToLsp(this OutgoingCall call)
     {
         // The outgoing call keeps the caller's ranges under FromRanges; only the target item is in
@@ -158,8 +136,6 @@ internal static class Conversion
             FromRanges  = new Container<LspRange>(fromRanges),
         };
     }
-
-    // ===========================================================ToLsp(RenameResult)========
 
     public static WorkspaceEdit ToLsp(this BcplLsp.Workspace.Features.RenameResult result)
     {
@@ -177,16 +153,12 @@ internal static class Conversion
         return new() { Changes = changes };
     }
 
-    // ===========================================================ToLsp(TextEdit)============
-
     public static OmniSharp.Extensions.LanguageServer.Protocol.Models.TextEdit ToLsp(this BcplLsp.Workspace.Features.TextEdit edit) =>
         new()
         {
             Range   = edit.Range.ToLsp(),
             NewText = edit.NewText,
         };
-
-    // ===========================================================ToLsp(CodeLens)============
 
     public static LspCodeLens ToLsp(this BcplCodeLens lens, DocumentUri uri)
     {
@@ -210,8 +182,6 @@ internal static class Conversion
         };
     }
 
-    // ===========================================================ToLsp(InlayHint)===========
-
     public static OmniSharp.Extensions.LanguageServer.Protocol.Models.InlayHint ToLsp(this BcplInlayHint hint) =>
         new()
         {
@@ -220,8 +190,6 @@ internal static class Conversion
             Kind = OmniSharp.Extensions.LanguageServer.Protocol.Models.InlayHintKind.Parameter,
             PaddingRight = true,
         };
-
-    // ===========================================================ToLsp(WorkspaceSymbol)=====
 
     public static OmniSharp.Extensions.LanguageServer.Protocol.Models.WorkspaceSymbol ToLsp(this WorkspaceSymbolItem item) =>
         new()
@@ -248,8 +216,6 @@ internal static class Conversion
             _ => OmniSharp.Extensions.LanguageServer.Protocol.Models.SymbolKind.Variable,
         };
 
-    // ===========================================================DocumentUri utilities=======
-
     public static string? ToFsPath(DocumentUri uri)
     {
         // The LSP library throws for URIs it cannot map to a file path; both known exceptions
@@ -270,8 +236,6 @@ internal static class Conversion
             return null;
         }
     }
-
-    // ===========================================================UriFilename=================
 
     // Extracts the filename from a URI path; returns the whole URI string if it has no '/'.
     // DocumentUri.ToString() returns the file:// URI string in OmniSharp.

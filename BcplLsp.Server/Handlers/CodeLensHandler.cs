@@ -9,7 +9,7 @@ using BcplLsp.Workspace.Features;
 namespace BcplLsp.Server.Handlers;
 
 /// <summary>
-/// Tier 2 — CodeLens (forward + resolve).
+/// CodeLens (forward + resolve).
 /// <para>
 /// <see cref="Handle(CodeLensParams, CancellationToken)"/> is the forward direction:
 /// the client sends a <see cref="CodeLensParams"/> for every open document, and the server responds

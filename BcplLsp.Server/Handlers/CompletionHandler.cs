@@ -10,7 +10,7 @@ using CompletionList = OmniSharp.Extensions.LanguageServer.Protocol.Models.Compl
 namespace BcplLsp.Server.Handlers;
 
 /// <summary>
-/// Tier 1 — Workspace-wide completion.
+/// Workspace-wide completion.
 /// <para>
 /// Offers the symbols of the current file together with the symbols of the
 /// workspace index.

@@ -6,7 +6,7 @@ using BcplLsp.Workspace.Features;
 namespace BcplLsp.Server.Handlers;
 
 /// <summary>
-/// Tier 0 — Jump to definition.
+/// Jump to definition.
 /// <para>
 /// Resolves the reference at the client's cursor via
 /// <see cref="BcplLsp.Workspace.ScopeResolver.ResolveAt(string, int, int)"/> and returns the

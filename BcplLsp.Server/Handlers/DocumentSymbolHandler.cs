@@ -6,7 +6,7 @@ using BcplLsp.Workspace.Features;
 namespace BcplLsp.Server.Handlers;
 
 /// <summary>
-/// Tier 1 — Document outline (per-file).
+/// Document outline (per-file).
 /// <para>
 /// Powers the editor's Outline view and breadcrumbs. Builds the outline from the
 /// already-cached per-file <see cref="BcplLsp.Analysis.Symbol"/> list via

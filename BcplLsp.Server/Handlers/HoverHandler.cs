@@ -8,7 +8,7 @@ using Hover = OmniSharp.Extensions.LanguageServer.Protocol.Models.Hover;
 namespace BcplLsp.Server.Handlers;
 
 /// <summary>
-/// Tier 0 - Hover markdown for every supported symbol site.
+/// Hover markdown for every supported symbol site.
 /// <para>
 /// Resolves the symbol (or import-site reference) at the cursor via
 /// <see cref="BcplLsp.Workspace.ScopeResolver.ResolveAt(string, int, int)"/>, then delegates markdown

@@ -7,7 +7,7 @@ using BcplLsp.Workspace.Features;
 namespace BcplLsp.Server.Handlers;
 
 /// <summary>
-/// Tier 2 — InlayHint. Delegates to <see cref="InlayHints"/> for the hints inside
+/// InlayHint. Delegates to <see cref="InlayHints"/> for the hints inside
 /// the client's visible range and converts each one to its protocol shape.
 /// </summary>
 internal sealed class InlayHintHandler : InlayHintsHandlerBase

@@ -7,7 +7,7 @@ using BcplLsp.Workspace.Features;
 namespace BcplLsp.Server.Handlers;
 
 /// <summary>
-/// Tier 1 - Find all references.
+/// Find all references.
 /// <para>
 /// Given a cursor position, collects the references to the symbol there through
 /// <see cref="ReferenceFinder.FindReferences"/> across the workspace.
