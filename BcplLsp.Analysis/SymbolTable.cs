@@ -109,7 +109,7 @@ public sealed class SymbolTableBuilder
                     Kind = SymbolKind.Label,
                     Range = ls.Range,
                     DefinitionRange = ls.NameRange,
-                    Uri = Uri!,
+                    Uri = Uri,
                 };
                 Define(sym);
                 // The label is defined before its body is visited, so the body sees it in the
@@ -134,7 +134,7 @@ public sealed class SymbolTableBuilder
                         Name = fs.Var,
                         Kind = SymbolKind.Variable,
                         Range = fs.Range,
-                        Uri = Uri!,
+                        Uri = Uri,
                     };
                     Define(forSym);
                 }
@@ -165,7 +165,7 @@ public sealed class SymbolTableBuilder
             var n = nameList[k];
             // Names without a matching entry in NameRanges get a null DefinitionRange rather than
             // an out-of-range read.
-            Range? defRange = k < nameRanges.Count ? nameRanges[k] : (Range?)null;
+            Range? defRange = k < nameRanges.Count ? nameRanges[k] : null;
             var sym = new Symbol
             {
                 Name = n,
@@ -173,7 +173,7 @@ public sealed class SymbolTableBuilder
                 Range = range,
                 DefinitionRange = defRange,
                 Params = parameters,
-                Uri = Uri!,
+                Uri = Uri,
             };
             // Names are defined in the enclosing scope before any parameter scope is pushed, so a
             // function can refer to itself from its body.
@@ -192,7 +192,7 @@ public sealed class SymbolTableBuilder
                     Name = param,
                     Kind = SymbolKind.Parameter,
                     Range = range,
-                    Uri = Uri!,
+                    Uri = Uri,
                 };
                 Define(paramSym);
             }
@@ -267,7 +267,7 @@ public sealed class SymbolTableBuilder
             Range = entry.Range,
             DefinitionRange = entry.NameRange,
             GlobalNumber = entry.Number,
-            Uri = Uri!,
+            Uri = Uri,
         };
         // Global declarations are document-global
         GlobalScope.Define(sym);
@@ -286,7 +286,7 @@ public sealed class SymbolTableBuilder
             Range = entry.Range,
             DefinitionRange = entry.NameRange,
             ValueText = ExprText(entry.Value),
-            Uri = Uri!,
+            Uri = Uri,
         };
         GlobalScope.Define(sym);
         AllSymbols.Add(sym);
@@ -302,7 +302,7 @@ public sealed class SymbolTableBuilder
             Kind = SymbolKind.Static,
             Range = entry.Range,
             DefinitionRange = entry.NameRange,
-            Uri = Uri!,
+            Uri = Uri,
         };
         GlobalScope.Define(sym);
         AllSymbols.Add(sym);

@@ -243,15 +243,14 @@ public sealed class Parser
     private LetDecl ParseLetDecl()
     {
         var start = Advance(); // consume LET
-        // The double cast is required because the compiler rejects a direct cast from the AstNode
-        // return type. It is valid because isAnd selects which concrete type ParseDeclBody builds.
-        return (LetDecl)(AstNode)ParseDeclBody(start, isAnd: false);
+        // isAnd selects which concrete type ParseDeclBody builds.
+        return (LetDecl)ParseDeclBody(start, isAnd: false);
     }
 
     private AndDecl ParseAndDecl()
     {
         var start = Advance(); // consume AND
-        return (AndDecl)(AstNode)ParseDeclBody(start, isAnd: true);
+        return (AndDecl)ParseDeclBody(start, isAnd: true);
     }
 
     private AstNode ParseDeclBody(Token start, bool isAnd)
@@ -335,13 +334,11 @@ public sealed class Parser
             body = ParseCommand(); // command = command-list
         }
 
-        var finalName = names.Count > 0 ? names[0] : name;
-
         if (isAnd)
             return new AndDecl
             {
                 Range = RangeFrom(start),
-                Name = finalName,
+                Name = name,
                 Names = names,
                 NameRanges = nameRanges,
                 Params = parms,
@@ -352,7 +349,7 @@ public sealed class Parser
         return new LetDecl
         {
             Range = RangeFrom(start),
-            Name = finalName,
+            Name = name,
             Names = names,
             NameRanges = nameRanges,
             Params = parms,

@@ -132,7 +132,7 @@ internal static class Program
                             reqLogger.LogInformation("BCPL LSP server v{Version} starting", ServerVersion);
                             reqLogger.LogInformation("Initializing workspace at {Root}", root);
 
-                            System.Collections.Generic.List<string>? extraPaths = null;
+                            List<string>? extraPaths = null;
                             // searchPaths is used only when it arrives as a JSON array; any other
                             // shape is ignored and extraPaths stays null. Entries are taken as
                             // text and empty ones dropped, so ["", "lib"] yields ["lib"].
@@ -140,10 +140,8 @@ internal static class Program
                                 io.TryGetValue("searchPaths", out var sp) &&
                                 sp is Newtonsoft.Json.Linq.JArray arr)
                             {
-                                extraPaths = new System.Collections.Generic.List<string>(
-                                    System.Linq.Enumerable.Where(
-                                        System.Linq.Enumerable.Select(arr, t => t.ToString()),
-                                        s => !string.IsNullOrEmpty(s)));
+                                extraPaths = arr.Select(t => t.ToString())
+                                    .Where(s => !string.IsNullOrEmpty(s)).ToList();
                             }
                             state.Initialize(root, extraPaths);
                             // Index may still be null here, and then the count logged is 0.

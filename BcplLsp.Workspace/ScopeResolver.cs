@@ -255,7 +255,7 @@ public sealed class ScopeResolver
                 // 20005 and beats any scope spanning 3 lines; column widths of 10000 or more can
                 // reorder this. A negative column difference, possible on multi-line ranges, is
                 // clamped to 0.
-                long span = (long)(r.EndLine - r.StartLine) * 10000L + Math.Max(r.EndCol - r.StartCol, 0);
+                long span = (r.EndLine - r.StartLine) * 10000L + Math.Max(r.EndCol - r.StartCol, 0);
                 // With "<=", a later scope of equal span replaces an earlier one, so ties go to
                 // the scope later in the list.
                 if (!bestSpan.HasValue || span <= bestSpan)

@@ -142,7 +142,7 @@ public static class SemanticDiagnostics
         {
             if (string.IsNullOrEmpty(sym.Uri)) continue;
             if (sym.Uri == fileUri) continue;
-            symbolToOwningFile[sym.Name] = sym.Uri!;
+            symbolToOwningFile[sym.Name] = sym.Uri;
         }
 
         var suggestions = new List<Analysis.Diagnostic>();

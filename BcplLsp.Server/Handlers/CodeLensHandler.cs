@@ -103,7 +103,7 @@ internal sealed class CodeLensHandler : CodeLensHandlerBase
             path,
             name,
             kind,
-            (int?)slotValue,
+            slotValue,
             cancellationToken);
 
         var locations = new List<OmniSharp.Extensions.LanguageServer.Protocol.Models.Location>(resolution.Locations.Count);

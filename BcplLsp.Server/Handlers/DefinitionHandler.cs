@@ -37,8 +37,8 @@ internal sealed class DefinitionHandler : IDefinitionHandler
         var path = Conversion.ToFsPath(request.TextDocument.Uri);
         if (path is null) return Task.FromResult<LocationOrLocationLinks?>(null);
 
-        // Protocol positions are unsigned and zero-based; the casts assume they fit in an int.
-        var resolved = scope.ResolveAt(path, (int)request.Position.Line, (int)request.Position.Character);
+        // Protocol positions are zero-based, as ResolveAt takes them.
+        var resolved = scope.ResolveAt(path, request.Position.Line, request.Position.Character);
         var result = Definition.GetDefinition(resolved);
         if (result is null) return Task.FromResult<LocationOrLocationLinks?>(null);
 

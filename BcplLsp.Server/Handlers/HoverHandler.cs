@@ -37,8 +37,8 @@ internal sealed class HoverHandler : HoverHandlerBase
         if (path is null) return Task.FromResult<Hover?>(null);
 
         // Zero-based protocol line and character are passed as is to ResolveAt.
-        var line = (int)request.Position.Line;
-        var col = (int)request.Position.Character;
+        var line = request.Position.Line;
+        var col = request.Position.Character;
         var resolved = scope.ResolveAt(path, line, col);
 
         // Logged at Information on every hover; "?" marks a position where nothing resolved.

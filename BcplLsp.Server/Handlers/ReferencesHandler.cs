@@ -42,8 +42,8 @@ internal sealed class ReferencesHandler : ReferencesHandlerBase
             services.Scope,
             services.Index,
             path,
-            (int)request.Position.Line,
-            (int)request.Position.Character,
+            request.Position.Line,
+            request.Position.Character,
             includeDeclaration,
             cancellationToken);
 

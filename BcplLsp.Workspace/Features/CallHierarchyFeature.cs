@@ -134,7 +134,7 @@ public static class CallHierarchyFeature
             {
                 Name = callerSymbol.Name,
                 Kind = KindToString(callerSymbol.Kind),
-                Uri = callerSymbol.Uri.Length > 0 ? callerSymbol.Uri : "",
+                Uri = callerSymbol.Uri,
                 Range = callerSymbol.Range,
                 SelectionRange = callerSymbol.Range
             };
@@ -193,7 +193,7 @@ public static class CallHierarchyFeature
             {
                 Name = calleeSymbol.Name,
                 Kind = KindToString(calleeSymbol.Kind),
-                Uri = calleeSymbol.Uri.Length > 0 ? calleeSymbol.Uri : "",
+                Uri = calleeSymbol.Uri,
                 Range = calleeSymbol.Range,
                 SelectionRange = calleeSymbol.Range
             };

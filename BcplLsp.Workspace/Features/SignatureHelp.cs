@@ -36,7 +36,7 @@ public static class SignatureHelp
         if (call?.Func is null) return null;
 
         // Only handle direct identifier callees (not indirect calls like f$selector)
-        if ((call.Func as IdentExpr)?.Name is null) return null;
+        if (call.Func is not IdentExpr) return null;
 
         // Resolve the callee to its symbol definition
         var callFunc = call.Func;
