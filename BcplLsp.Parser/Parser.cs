@@ -281,9 +281,9 @@ public sealed class Parser
 
             if (At(TokenType.Ident))
             {
-                var nameTok2 = Advance();
-                names.Add(nameTok2.Text);
-                nameRanges.Add(RangeOf(nameTok2));
+                var nextNameTok = Advance();
+                names.Add(nextNameTok.Text);
+                nameRanges.Add(RangeOf(nextNameTok));
             }
         }
 

@@ -13,23 +13,23 @@ using BcplLsp.Analysis;
 public static partial class DocumentSniffer
 {
     /// <summary>Max characters to check for BCPL tokens.</summary>
-    private const int SniffBytes = 4096;
+    private const int SniffChars = 4096;
 
     /// <summary>BCPL sentinel regex — matches distinctive BCPL tokens.</summary>
     [GeneratedRegex(@"(?mx)
         ^ \s* (?: GET \s+ "" | SECTION \s+ "" | LET \s+ | AND \s+ | MANIFEST \s* \n | GLOBAL \s* \n )
         | \$\( | \$\)
         ")]
-    private static partial Regex BcplSniffRe();
+    private static partial Regex BcplSniffRegex();
 
     /// <summary>
     /// Returns true when the source text contains BCPL tokens.
-    /// Checks only the first <see cref="SniffBytes"/> characters for speed.
+    /// Checks only the first <see cref="SniffChars"/> characters for speed.
     /// </summary>
     public static bool LooksLikeBcpl(string source)
     {
-        var span = source.Length <= SniffBytes ? source : source[..SniffBytes];
-        return BcplSniffRe().IsMatch(span);
+        var span = source.Length <= SniffChars ? source : source[..SniffChars];
+        return BcplSniffRegex().IsMatch(span);
     }
 
     /// <summary>

@@ -53,7 +53,7 @@ public sealed class GetResolver
         }
         catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
         {
-            Log($"detect_systems: rglob failed under {workspaceRoot}: {ex.Message}");
+            Log($"DetectSystems: EnumerateDirectories failed under {workspaceRoot}: {ex.Message}");
             Log($"Detected {_systems.Count} BCPL system(s)");
             return;
         }
@@ -81,7 +81,7 @@ public sealed class GetResolver
             }
             catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
             {
-                Log($"detect_systems: stat failed under {p}: {ex.Message}");
+                Log($"DetectSystems: checking {p} failed: {ex.Message}");
             }
         }
 
@@ -167,7 +167,7 @@ public sealed class GetResolver
                 }
                 catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
                 {
-                    Log($"resolver_for_file: iterdir({grand}) failed: {ex.Message}");
+                    Log($"ResolverForFile: EnumerateDirectories({grand}) failed: {ex.Message}");
                 }
             }
             // Guards against looping when the parent cannot be reduced further.
@@ -241,7 +241,7 @@ public sealed class GetResolver
             }
             catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
             {
-                Log($"_find_case_insensitive: iterdir({current}) failed: {ex.Message}");
+                Log($"FindCaseInsensitive: EnumerateFileSystemEntries({current}) failed: {ex.Message}");
                 return null;
             }
             if (!byLower.TryGetValue(part.ToLowerInvariant(), out string? next))
@@ -291,7 +291,7 @@ public sealed class GetResolver
             }
             catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
             {
-                Log($"resolve_chain: read_text({fp}) failed: {ex.Message}");
+                Log($"ResolveChain: ReadAllText({fp}) failed: {ex.Message}");
                 return null;
             }
             Lexer lexer = new Lexer(source);

@@ -106,17 +106,17 @@ public sealed class ScopeResolver
         }
 
         // 4. Get the file's own scopes and AST
-        var ds2 = _index.EnsureParsed(path);
-        var scopes = ds2.LocalScopes;
+        var fileState = _index.EnsureParsed(path);
+        var scopes = fileState.LocalScopes;
 
         // 5. Collect references from the AST
         var collector = new ReferenceCollector(path);
         var refs = new List<Reference>();
         // A file with no AST yields no references, so it resolves to empty lists rather than
         // failing.
-        if (ds2.Ast is not null)
+        if (fileState.Ast is not null)
         {
-            refs = collector.Collect(ds2.Ast);
+            refs = collector.Collect(fileState.Ast);
         }
 
         // 6. Resolve each  reference
@@ -140,7 +140,7 @@ public sealed class ScopeResolver
         return new ResolvedFile
         {
             Path = path,
-            Symbols = ds2.Symbols,
+            Symbols = fileState.Symbols,
             ResolvedRefs = resolvedRefs,
             UnresolvedRefs = unresolvedRefs,
         };
@@ -270,9 +270,9 @@ public sealed class ScopeResolver
 
         // Walk from innermost up through parents
         var idx = cur;
-        while (idx is { } i2)
+        while (idx is { } scopeIndex)
         {
-            var curScope = scopes[i2];
+            var curScope = scopes[scopeIndex];
             if (curScope.Symbols.TryGetValue(name, out var found))
                 return found;
             // A null ParentIdx ends the walk at the outermost scope.

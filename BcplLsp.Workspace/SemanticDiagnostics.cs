@@ -87,10 +87,10 @@ public static class SemanticDiagnostics
         // Usage is tracked by name only, with unresolved references counted too, so a name that
         // appears anywhere in the file marks every same-named local as used.
         var usedNames = new HashSet<string>();
-        foreach (var ref_ in resolvedFile.ResolvedRefs)
-            usedNames.Add(ref_.Reference.Name);
-        foreach (var ref_ in resolvedFile.UnresolvedRefs)
-            usedNames.Add(ref_.Name);
+        foreach (var reference in resolvedFile.ResolvedRefs)
+            usedNames.Add(reference.Reference.Name);
+        foreach (var reference in resolvedFile.UnresolvedRefs)
+            usedNames.Add(reference.Name);
 
         // Count declarations per name to skip shadowed names
         var declCounts = new Dictionary<string, int>();

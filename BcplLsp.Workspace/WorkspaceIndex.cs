@@ -105,12 +105,12 @@ public sealed class WorkspaceIndex
         }
         catch (IOException ex)
         {
-            Log($"discover: enumerate({dirPath}) failed: {ex.Message}");
+            Log($"Discover: EnumerateFileSystemEntries({dirPath}) failed: {ex.Message}");
             return;
         }
         catch (UnauthorizedAccessException ex)
         {
-            Log($"discover: enumerate({dirPath}) failed: {ex.Message}");
+            Log($"Discover: EnumerateFileSystemEntries({dirPath}) failed: {ex.Message}");
             return;
         }
 
@@ -158,12 +158,12 @@ public sealed class WorkspaceIndex
                 }
                 catch (IOException ex)
                 {
-                    Log($"discover: read_text({fpath}) failed: {ex.Message}");
+                    Log($"Discover: ReadAllText({fpath}) failed: {ex.Message}");
                     continue;
                 }
                 catch (UnauthorizedAccessException ex)
                 {
-                    Log($"discover: read_text({fpath}) failed: {ex.Message}");
+                    Log($"Discover: ReadAllText({fpath}) failed: {ex.Message}");
                     continue;
                 }
                 shouldIndex = DocumentSniffer.LooksLikeBcpl(text);

@@ -10,11 +10,11 @@ namespace BcplLsp.Workspace.Features;
 /// Computes semantic token positions from parser tokens and resolved symbols.
 ///
 /// Each token is encoded as 5 plain integers (LSP integer encoding):
-///   [0] delta_line     — line offset from the previous token
-///   [1] delta_start    — column offset from the previous token (or from column 0 if new line)
+///   [0] deltaLine      — line offset from the previous token
+///   [1] deltaStart     — column offset from the previous token (or from column 0 if new line)
 ///   [2] length         — token length in characters
-///   [3] token_type     — index into TokenTypes
-///   [4] token_modifiers — bitmask into TokenModifiers
+///   [3] tokenType      — index into TokenTypes
+///   [4] tokenModifiers — bitmask into TokenModifiers
 /// </summary>
 public static class SemanticTokens
 {
@@ -88,7 +88,7 @@ public static class SemanticTokens
 
         foreach (var token in tokens)
         {
-            // Skip EOF, newlines, and any unlexable (None) tokens
+            // Skip EOF, newlines, and any unlexable (Error) tokens
             if (token.Type == TokenType.Eof || token.Type == TokenType.Newline ||
                 token.Type == TokenType.Error)
                 continue;
