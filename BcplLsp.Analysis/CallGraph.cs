@@ -177,17 +177,17 @@ public sealed class CallGraph
         // Set of (line, col) of the function ref passed as the first argument to createco.
         var coroutineEntryPositions = new HashSet<(int Line, int Col)>();
         var program = _index.GetAst(resolved.Path);
-    // When no AST is available nothing is marked as a coroutine entry, and only plain calls are
-    // recorded for the file.
-    if (program is not null)
-    {
-        CollectCoroutineEntryPositions(program, coroutineEntryPositions);
-    }
+        // When no AST is available nothing is marked as a coroutine entry, and only plain calls are
+        // recorded for the file.
+        if (program is not null)
+        {
+            CollectCoroutineEntryPositions(program, coroutineEntryPositions);
+        }
 
-    foreach (var rr in resolved.ResolvedRefs)
-    {
-        var refNode = rr.Reference;
-        var symbol = rr.Symbol;
+        foreach (var rr in resolved.ResolvedRefs)
+        {
+            var refNode = rr.Reference;
+            var symbol = rr.Symbol;
 
             if (symbol is null) continue;
 
@@ -282,8 +282,8 @@ public sealed class CallGraph
             positions.Add((firstArg.Range.StartLine, firstArg.Range.StartCol));
         }
 
-    // Recurse into all child nodes using simple traversal
-    VisitChildren(node, positions);
+        // Recurse into all child nodes using simple traversal
+        VisitChildren(node, positions);
     }
 
     /// <summary>
