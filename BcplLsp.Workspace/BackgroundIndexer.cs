@@ -67,7 +67,7 @@ public sealed class BackgroundIndexer : IDisposable
         if (_wake.CurrentCount == 0)
         {
             try { _wake.Release(); }
-            catch (SemaphoreFullException) { /* wakeup losers */ }
+            catch (SemaphoreFullException) { /* another wake-up is already pending */ }
         }
     }
 

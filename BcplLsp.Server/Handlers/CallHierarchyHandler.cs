@@ -61,7 +61,7 @@ internal sealed class CallHierarchyIncomingHandler : CallHierarchyIncomingHandle
         // The lookup goes by the item's name alone, so every definition sharing that name feeds
         // into the result.
         var calls = CallHierarchyFeature.IncomingCalls(s.Graph, s.Scope, s.Index, request.Item.Name, cancellationToken);
-        var result = new System.Collections.Generic.List<CallHierarchyIncomingCall>(calls.Count);
+        var result = new List<CallHierarchyIncomingCall>(calls.Count);
         foreach (var c in calls) result.Add(Conversion.ToLsp(c));
         return Task.FromResult<Container<CallHierarchyIncomingCall>?>(new Container<CallHierarchyIncomingCall>(result));
     }
@@ -82,7 +82,7 @@ internal sealed class CallHierarchyOutgoingHandler : CallHierarchyOutgoingHandle
         if (s is null) return Task.FromResult<Container<CallHierarchyOutgoingCall>?>(null);
         // Like incoming calls, only the item's name is passed, not its location.
         var calls = CallHierarchyFeature.OutgoingCalls(s.Graph, s.Scope, s.Index, request.Item.Name, cancellationToken);
-        var result = new System.Collections.Generic.List<CallHierarchyOutgoingCall>(calls.Count);
+        var result = new List<CallHierarchyOutgoingCall>(calls.Count);
         foreach (var c in calls) result.Add(Conversion.ToLsp(c));
         return Task.FromResult<Container<CallHierarchyOutgoingCall>?>(new Container<CallHierarchyOutgoingCall>(result));
     }
