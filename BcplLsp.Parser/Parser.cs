@@ -118,8 +118,8 @@ public sealed class Parser
     /// <summary>Like RangeFrom(Token), but starting where an already parsed node starts.</summary>
     private Range RangeFrom(AstNode start)
     {
-        var end = _tokens[Math.Max(0, _pos - 1)];
-        return new Range(start.Range.StartLine, start.Range.StartCol, end.Line, end.Column + end.Text.Length);
+        var end = RangeOf(PrevToken());
+        return new Range(start.Range.StartLine, start.Range.StartCol, end.EndLine, end.EndCol);
     }
 
     private static Range RangeOf(Token tok) =>
